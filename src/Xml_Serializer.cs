@@ -24,9 +24,9 @@ namespace dalveLix.CommonLibs
                 xml_string = string_writer.ToString();
             }
             // The text is fully serialized before the file is opened, so a serialization failure
-            // never truncates an existing file. The StreamWriter writes UTF-8, while the
-            // declaration produced through a StringWriter names UTF-16.
-            using (StreamWriter file_writer = new StreamWriter(path))
+            // never truncates an existing file. The declaration produced through a StringWriter
+            // names UTF-16, so the file is written in UTF-16 too.
+            using (StreamWriter file_writer = new StreamWriter(path, false, System.Text.Encoding.Unicode))
             {
                 file_writer.Write(xml_string);
             }

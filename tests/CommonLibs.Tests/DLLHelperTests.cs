@@ -1,0 +1,46 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using Microsoft.CSharp;
+using Xunit;
+using dalveLix.CommonLibs;
+using dalveLix.CommonLibs.DBVariable;
+
+public class DLLHelperTests
+{
+    static string Compile(string name)
+    {
+        string path = Path.Combine(Path.GetTempPath(), name + ".dll");
+        CompilerParameters cp = new CompilerParameters { OutputAssembly = path };
+        CompilerResults cr = new CSharpCodeProvider().CompileAssemblyFromSource(cp, "namespace " + name + " { public class Plugin { } }");
+        Assert.False(cr.Errors.HasErrors);
+        return path;
+    }
+
+    [Fact]
+    public void DllsLoadFromTheirPathAndMakeClasses()
+    {
+        DLLHelper.ImportDLL(Compile("PluginA"));
+        Assert.Equal("PluginA.Plugin", DLLHelper.CreateInstance("PluginA", "PluginA.Plugin").GetType().FullName);
+        DLLHelper.ImportDLL2(Compile("PluginB"));
+        Assert.Equal("PluginB.Plugin", DLLHelper.CreateInstance("PluginB", "PluginB.Plugin").GetType().FullName);
+    }
+
+    [Fact]
+    public void ExpressionsAreEvaluatedOrGiveTheCompilerMessage()
+    {
+        Assert.Equal(7, DLLHelper.GetValue("1 + 2 * 3"));
+        Exception ex = Assert.Throws<Exception>(() => DLLHelper.GetValue("1 +"));
+        Assert.StartsWith("编译错误:", ex.Message);
+        Assert.True(ex.Message.Length > "编译错误:".Length);
+    }
+
+    [Fact]
+    public void DeepCopyMakesANewObjectWithTheSameValues()
+    {
+        DBVariable v = new DBVariable { Name = "speed", TAG = "DB1.W2", StartByte = 2, Length = 4, Value = 12 };
+        DBVariable copy = DLLHelper.DeepCopy(v);
+        Assert.NotSame(v, copy);
+        Assert.Equal(new object[] { "speed", "DB1.W2", 2, 4, 12 }, new object[] { copy.Name, copy.TAG, copy.StartByte, copy.Length, copy.Value });
+    }
+}
