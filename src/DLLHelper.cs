@@ -43,7 +43,7 @@ namespace dalveLix.CommonLibs
                 var mAssemblies = AppDomain.CurrentDomain.GetAssemblies();
                 foreach (Assembly assembly in mAssemblies)
                 {
-                    if (assembly.Location == DllPath)
+                    if (!assembly.FullName.Contains("Microsoft.GeneratedCode") && assembly.Location == DllPath)
                     {
                         return;
                     }

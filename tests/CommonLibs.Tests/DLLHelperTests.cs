@@ -20,6 +20,8 @@ public class DLLHelperTests
     [Fact]
     public void DllsLoadFromTheirPathAndMakeClasses()
     {
+        // XML serialization leaves a generated assembly loaded, whose Location can't be read.
+        Xml_Serializer.serialize_to_xml(Path.Combine(Path.GetTempPath(), "plugin.xml"), new DBVariable());
         DLLHelper.ImportDLL(Compile("PluginA"));
         Assert.Equal("PluginA.Plugin", DLLHelper.CreateInstance("PluginA", "PluginA.Plugin").GetType().FullName);
         DLLHelper.ImportDLL2(Compile("PluginB"));
