@@ -1,7 +1,8 @@
 // Stand-in for SQL Server, which can't be had here: a small TDS 7.4 server (MS-TDS) on a loopback
 // TCP port, written for what SqlServerHelper's calls need. It hands each statement to SQLite through
 // Mono.Data.Sqlite and sends the results back; each database is one SQLite file in the data folder,
-// made when first opened. It takes any SQL login: sign-in is not rebuilt. Start it by hand with
+// made when first opened. It takes any SQL login: sign-in is not rebuilt. It also answers the SQL
+// Server Browser query on UDP 127.0.0.1:1434 (MC-SQLR). Start it by hand with
 //   mono SqlServerStandIn.exe PORT DATAFOLDER
 using System;
 using System.Collections.Generic;
@@ -38,12 +39,33 @@ namespace Stubs
         {
             Directory.CreateDirectory(dataFolder);
             listener.Start();
+            Browser(((IPEndPoint)listener.LocalEndpoint).Port);
             Background(() =>
             {
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
                     Background(() => new Session(client, dataFolder).Run());
+                }
+            });
+        }
+
+        // The SQL Server Browser service (MC-SQLR) on UDP 127.0.0.1:1434: CLNT_BCAST_EX and CLNT_UCAST_EX
+        // are answered with an SVR_RESP that names this host, its instance MSSQLSERVER and its TCP port.
+        static void Browser(int port)
+        {
+            UdpClient udp = new UdpClient();
+            udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            udp.Client.Bind(new IPEndPoint(IPAddress.Loopback, 1434));
+            byte[] data = Encoding.ASCII.GetBytes("ServerName;" + Environment.MachineName + ";InstanceName;MSSQLSERVER;IsClustered;No;Version;15.0.2000.5;tcp;" + port + ";;");
+            byte[] response = new byte[] { 0x05, (byte)data.Length, (byte)(data.Length >> 8) }.Concat(data).ToArray();
+            Background(() =>
+            {
+                while (true)
+                {
+                    IPEndPoint client = null;
+                    byte[] request = udp.Receive(ref client);
+                    if (request.Length > 0 && (request[0] == 0x02 || request[0] == 0x03)) udp.Send(response, response.Length, client);
                 }
             });
         }

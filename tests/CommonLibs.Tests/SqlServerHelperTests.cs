@@ -92,4 +92,11 @@ public class SqlServerHelperTests
         Assert.Equal(new[] { "People" }, sql.GetTables());
         Assert.Equal(new[] { "id", "name" }, sql.GetColumns("people"));
     }
+
+    [Fact]
+    public void GetServersNamesTheServerThatTheBrowserServiceAnswersFor()
+    {
+        Assert.NotNull(Server);   // started, the stand-in answers the browser query on UDP 1434
+        Assert.Equal(new[] { Environment.MachineName }, SqlServerHelper.GetServers());
+    }
 }
