@@ -460,9 +460,7 @@ namespace dalveLix.CommonLibs
                 // Each call saves the whole document to disk, so adding many nodes in a loop
                 // writes the file once per node.
                 xmldoc.Save(this.xmlPath);
-                // Returns the first child with this name, which is an earlier sibling rather than
-                // the new node whenever the name already exists under the parent.
-                XmlNode currNode = GetNode(ParentNode,NodeName);
+                XmlNode currNode = xmlelem;
                 return currNode;
             }
             catch (Exception ex)

@@ -20,6 +20,7 @@ public class XmlTests
         XMLParser xml = new XMLParser();
         xml.CreateXmlDoc(path, "Root");
         xml.CreateAttribute(xml.CreateNode(xml.RootNode, "Item", "one"), "id", "1");
+        xml.CreateAttribute(xml.CreateNode(xml.RootNode, "Item", "again"), "id", "9");
         xml.Insert("/Root", "Other", "", "two");
         xml.Insert("/Root/Item", "", "kind", "k");
         xml.Insert("/Root", "Row", new[] { new[] { "a", "x" }, new[] { "", "text" } });
@@ -38,7 +39,8 @@ public class XmlTests
         Assert.Equal("text", saved.ReadNode("/Root/Row"));
         Assert.True(saved.IsExistNode("Row"));
         Assert.False(saved.IsExistNode("Gone"));
-        Assert.Equal(3, saved.ReadAllChild("/Root").Count);
+        Assert.Equal("9", saved.ReadAttribute("/Root/Item[2]", "id"));
+        Assert.Equal(4, saved.ReadAllChild("/Root").Count);
     }
 
     [Fact]
