@@ -10,14 +10,20 @@ using dalveLix.CommonLibs;
 // SqlServerHelper against the SQL Server stand-in in stubs/SqlServer, started once a test run.
 public class SqlServerHelperTests
 {
-    internal static readonly string Server = StartStandIn();
+    static readonly string Server = StartStandIn();
 
-    static string StartStandIn()
+    static int FreePort()
     {
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
+        return port;
+    }
+
+    static string StartStandIn()
+    {
+        int port = FreePort();
         new Stubs.SqlServerStandIn(port, Path.Combine(Path.GetTempPath(), "CommonLibsTests-sql-" + Guid.NewGuid().ToString("N"))).Start();
         return "127.0.0.1," + port;
     }
@@ -28,11 +34,7 @@ public class SqlServerHelperTests
     public void ConnectTestTellsWhetherTheServerAnswers()
     {
         Assert.True(Helper("connect").ConnectTest());
-        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int closed = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        Assert.False(new SqlServerHelper("Data Source=127.0.0.1," + closed + ";User ID=sa;pwd=any;Connect Timeout=2").ConnectTest());
+        Assert.False(new SqlServerHelper("Data Source=127.0.0.1," + FreePort() + ";User ID=sa;pwd=any;Connect Timeout=2").ConnectTest());
         Exception ex = Assert.Throws<Exception>(() => new SqlServerHelper("connect", false));
         Assert.Contains("isLocal", ex.Message);
         Assert.Throws<Exception>(() => new SqlServerHelper("connect", false, 5));
