@@ -88,7 +88,8 @@ namespace dalveLix.CommonLibs
             }
             else
             {
-                Byte[] bytfour = Input.Take(4).ToArray<byte>();
+                //取size个字节的低4字节，不足4字节时前面补0
+                Byte[] bytfour = new Byte[4].Concat(Input.Take(size)).Skip(size).ToArray<byte>();
                 Array.Reverse(bytfour);
                 OutPut = BitConverter.ToInt32(bytfour, 0);
             }
@@ -222,6 +223,8 @@ namespace dalveLix.CommonLibs
                     return Type.GetType("System.Array", true, true);
                 case "arrayofstring":
                     return Type.GetType("System.Array", true, true);
+                case "arrayofobject":
+                    return Type.GetType("System.Array", true, true);
                 default:
                     return Type.GetType(typestr, true, true);
             }
@@ -242,31 +245,31 @@ namespace dalveLix.CommonLibs
                     case "bool":
                         return false;
                     case "byte":
-                        return 0;
+                        return (byte)0;
                     case "sbyte":
-                        return 0;
+                        return (sbyte)0;
                     case "char":
                         return '0';
                     case "decimal":
-                        return 0;
+                        return 0m;
                     case "double":
                         return 0.0;
                     case "float":
-                        return 0.0;
+                        return 0f;
                     case "int":
                         return 0;
                     case "uint":
-                        return 0;
+                        return 0u;
                     case "long":
-                        return 0;
+                        return 0L;
                     case "ulong":
-                        return 0;
+                        return 0UL;
                     case "object":
                         return null;
                     case "short":
-                        return 0;
+                        return (short)0;
                     case "ushort":
-                        return 0;
+                        return (ushort)0;
                     case "string":
                         return string.Empty;
                     case "date":

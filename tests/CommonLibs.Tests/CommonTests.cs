@@ -13,6 +13,8 @@ public class CommonTests
         Assert.Equal(new byte[] { 200 }, Common.Int2ByteArray(200, 1));
         Assert.Equal(200, Common.Bytes2Int(Common.Int2ByteArray(200, 1), 1));
         Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0, 5 }, Common.Int2ByteArray(5, 8));
+        Assert.Equal(5, Common.Bytes2Int(Common.Int2ByteArray(5, 8), 8));
+        Assert.Equal(0x1234, Common.Bytes2Int(Common.Int2ByteArray(0x1234, 2), 2));
     }
 
     [Fact]
@@ -44,6 +46,7 @@ public class CommonTests
         Assert.Equal(typeof(StringBuilder), Common.GetTypeByString("System.Text.StringBuilder"));
         Assert.Equal(typeof(XMLParser), Common.NewType("XMLParser"));
         Assert.Throws<TypeLoadException>(() => Common.GetTypeByString("NoSuchType"));
+        Assert.Equal(typeof(Array), Common.GetTypeByString("arrayofobject"));
         Assert.Equal(false, Common.InitObjectByType("bool"));
         Assert.Equal(string.Empty, Common.InitObjectByType("string"));
         Assert.Equal(new int[0], Common.InitObjectByType("arrayofint"));
