@@ -178,9 +178,15 @@ namespace dalveLix.CommonLibs
         // 备注 : 无
         public static T DeepCopy<T>(T obj)
         {
-            if (obj is string || obj.GetType().IsValueType) return obj;
+            if (obj == null || obj is string || obj.GetType().IsValueType) return obj;
+            if (obj is Array)
+            {
+                Array array = (Array)(obj as Array).Clone();
+                for (int i = 0; i < array.Length; i++) array.SetValue(DeepCopy(array.GetValue(i)), i);
+                return (T)(object)array;
+            }
             object retval = Activator.CreateInstance(obj.GetType());
-            FieldInfo[] fields = obj.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static);
+            FieldInfo[] fields = obj.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
             foreach (FieldInfo field in fields)
             {
                 try { field.SetValue(retval, DeepCopy(field.GetValue(obj))); }

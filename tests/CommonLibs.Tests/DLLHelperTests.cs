@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.CodeDom.Compiler;
 using System.IO;
 using Microsoft.CSharp;
@@ -8,6 +9,8 @@ using dalveLix.CommonLibs.DBVariable;
 
 public class DLLHelperTests
 {
+    public class Holder { public static List<int> Shared = new List<int>(); public int[] Numbers; public List<string> Names = new List<string>(); }
+
     static string Compile(string name)
     {
         string path = Path.Combine(Path.GetTempPath(), name + ".dll");
@@ -44,5 +47,13 @@ public class DLLHelperTests
         DBVariable copy = DLLHelper.DeepCopy(v);
         Assert.NotSame(v, copy);
         Assert.Equal(new object[] { "speed", "DB1.W2", 2, 4, 12 }, new object[] { copy.Name, copy.TAG, copy.StartByte, copy.Length, copy.Value });
+
+        List<int> shared = Holder.Shared;
+        Holder h = new Holder { Numbers = new[] { 1, 2 }, Names = new List<string> { "a" } };
+        Holder hcopy = DLLHelper.DeepCopy(h);
+        Assert.NotSame(h.Numbers, hcopy.Numbers);
+        Assert.Equal(new[] { 1, 2 }, hcopy.Numbers);
+        Assert.Equal(new[] { "a" }, hcopy.Names);
+        Assert.Same(shared, Holder.Shared);
     }
 }
