@@ -177,13 +177,14 @@ namespace dalveLix.CommonLibs
         {
             try
             {
-                this.connect.Open();
+                this.Open();
             }
             catch
             {
                 this.connect.Close();
                 return false;
             }
+            this.Close();
             return true;
         }
         /// <summary>
@@ -204,6 +205,7 @@ namespace dalveLix.CommonLibs
             }
             catch
             {
+                this.Close();
                 throw;
             }
         }
@@ -220,10 +222,11 @@ namespace dalveLix.CommonLibs
                 this.Open();
                 SqlDataAdapter add = new SqlDataAdapter(sqlstr, this.connect);
                 add.Fill(ds, "Obj");
-
+                this.Close();
             }
             catch (Exception)
             {
+                this.Close();
                 throw;
             }
             return ds;
@@ -291,10 +294,12 @@ namespace dalveLix.CommonLibs
                     }
                 }
                 tx.Commit();
+                this.Close();
             }
             catch (Exception )
             {
                 tx.Rollback();
+                this.Close();
                 throw;
             }
         }

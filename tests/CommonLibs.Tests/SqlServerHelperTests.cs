@@ -33,7 +33,10 @@ public class SqlServerHelperTests
     [Fact]
     public void ConnectTestTellsWhetherTheServerAnswers()
     {
-        Assert.True(Helper("connect").ConnectTest());
+        SqlServerHelper sql = Helper("connect");
+        sql.ReturnDataTable("select 1");
+        Assert.True(sql.ConnectTest());
+        Assert.True(sql.ConnectTest());
         Assert.False(new SqlServerHelper("Data Source=127.0.0.1," + FreePort() + ";User ID=sa;pwd=any;Connect Timeout=2").ConnectTest());
         Exception ex = Assert.Throws<Exception>(() => new SqlServerHelper("connect", false));
         Assert.Contains("isLocal", ex.Message);
