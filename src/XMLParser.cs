@@ -44,8 +44,7 @@ namespace dalveLix.CommonLibs
         /// <param name="Type">未使用</param>
         public XMLParser(string XMLStr,string Type)
         {
-            // No file path is set here, so the edit methods that save to xmlPath will fail and,
-            // where they swallow errors, silently do nothing.
+            // No file path is set here, so the edit methods that save to xmlPath will fail.
             xmldoc = XMLLoadStr(XMLStr);
         }
 
@@ -385,10 +384,8 @@ namespace dalveLix.CommonLibs
                 string strXmlPath = XMLPath;
                 string strCurrentPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString();
 
-                // XMLPath is appended straight to the base directory with no separator check, so
-                // it must be a relative path; an absolute path here yields an invalid combined
-                // path and a null result.
-                string PathTemp = strCurrentPath + strXmlPath;
+                // A relative XMLPath is taken from the base directory; an absolute one is used as is.
+                string PathTemp = Path.Combine(strCurrentPath, strXmlPath);
 
                 DataSet ds = new DataSet();
                 ds.ReadXml(PathTemp);
@@ -506,7 +503,7 @@ namespace dalveLix.CommonLibs
             {
                 XmlNode xn = xmldoc.SelectSingleNode(node);
                 // Empty element and empty attribute together change nothing, but the document is
-                // still saved. A null element or attribute throws and is swallowed.
+                // still saved. A null element or attribute throws.
                 if (element.Equals(""))
                 {
                     if (!attribute.Equals(""))
@@ -526,8 +523,9 @@ namespace dalveLix.CommonLibs
                 }
                 xmldoc.Save(xmlPath);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         }
 
@@ -561,8 +559,9 @@ namespace dalveLix.CommonLibs
                 xn.AppendChild(xe);
                 xmldoc.Save(xmlPath);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         }
 
@@ -579,8 +578,9 @@ namespace dalveLix.CommonLibs
                 xn.InnerText = value;
                 xmldoc.Save(xmlPath);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         }
 
@@ -594,14 +594,14 @@ namespace dalveLix.CommonLibs
         {
             try
             {
-                // A missing child gives null here, the assignment throws, and the catch swallows
-                // it, so the update silently does nothing.
+                // A missing child gives null here, and the assignment throws.
                 XmlNode Node = GetNodeByName(ParentNode,NodeName);
                 Node.InnerText = Value;
                 xmldoc.Save(xmlPath);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         
         }
@@ -624,9 +624,9 @@ namespace dalveLix.CommonLibs
                     xe.SetAttribute(attribute, value);
                 xmldoc.Save(xmlPath);
             }
-            catch
+            catch (Exception ex)
             {
-
+                throw new Exception(ex.Message);
             }
         }
 
@@ -662,8 +662,9 @@ namespace dalveLix.CommonLibs
                 xn.ParentNode.RemoveChild(xn);
                 xmldoc.Save(xmlPath);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         }
 
@@ -702,9 +703,9 @@ namespace dalveLix.CommonLibs
                 if (attribute.Equals("")) xn.ParentNode.RemoveChild(xn); else xe.RemoveAttribute(attribute);
                 xmldoc.Save(xmlPath);
             }
-            catch
+            catch (Exception ex)
             {
-
+                throw new Exception(ex.Message);
             }
         }
 

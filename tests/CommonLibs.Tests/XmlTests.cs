@@ -41,6 +41,14 @@ public class XmlTests
         Assert.False(saved.IsExistNode("Gone"));
         Assert.Equal("9", saved.ReadAttribute("/Root/Item[2]", "id"));
         Assert.Equal(4, saved.ReadAllChild("/Root").Count);
+
+        Assert.Throws<Exception>(() => xml.Insert("/None", "A", "", "x"));
+        Assert.Throws<Exception>(() => xml.Insert("/None", "A", new[] { new[] { "a", "x" } }));
+        Assert.Throws<Exception>(() => xml.UpdateNode("/None", "x"));
+        Assert.Throws<Exception>(() => xml.UpdateNode(xml.RootNode, "None", "x"));
+        Assert.Throws<Exception>(() => xml.UpdateAttribute("/None", "a", "x"));
+        Assert.Throws<Exception>(() => xml.DeleteNode("/None"));
+        Assert.Throws<Exception>(() => xml.DeleteAttribute("/None", "a"));
     }
 
     [Fact]
@@ -58,7 +66,7 @@ public class XmlTests
     [Fact]
     public void TablesAreReadFromXmlFiles()
     {
-        File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "view.xml",
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "view.xml"),
             "<Rows><Row><Name>b</Name></Row><Row><Name>c</Name></Row><Row><Name>a</Name></Row></Rows>");
         System.Data.DataView view = new XMLParser("view.xml").GetDataViewByXml("Name <> 'c'", "Name");
         Assert.Equal(new object[] { "a", "b" }, new[] { view[0]["Name"], view[1]["Name"] });
@@ -68,6 +76,7 @@ public class XmlTests
         XMLParser xml = new XMLParser();
         Assert.Equal("a", xml.GetDataSetByXml(new Uri(path).AbsoluteUri).Tables["Row"].Rows[0]["Name"]);
         Assert.Null(xml.GetDataSetByXml(path));
+        Assert.Single(new XMLParser(path).GetDataViewByXml(null, null));
     }
 
     [Fact]
