@@ -481,6 +481,7 @@ namespace dalveLix.CommonLibs
                 SqlDataAdapter add = new SqlDataAdapter(strQry, this.connect);
                 add.SelectCommand.Parameters.AddWithValue("@TableName", TableName ?? string.Empty);
                 add.Fill(dt);
+                this.Close();
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     _Columns.Add(dt.Rows[i][0].ToString());
@@ -489,6 +490,7 @@ namespace dalveLix.CommonLibs
             }
             catch
             {
+                this.Close();
                 throw;
             }
         }
