@@ -111,8 +111,7 @@ namespace dalveLix.CommonLibs
             string hour = time.Hour.ToString("d2");
             string minute = time.Minute.ToString("d2");
             string second = time.Second.ToString("d2");
-            string Input = year + month + day + "_" + hour + minute + second;
-            return Input;
+            return year + month + day + "_" + hour + minute + second;
         }
 
         //------------------------------------------------------------------------
@@ -149,7 +148,7 @@ namespace dalveLix.CommonLibs
             for (int i = 0; i < n; i++)
             {
                 type = asms[i].GetType(typeName);
-                if (type != (Type)null)
+                if (type != null)
                     return type;
             }
             for (int i = 0; i < n; i++)
