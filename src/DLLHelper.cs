@@ -21,13 +21,13 @@ namespace dalveLix.CommonLibs
         {
             string path = Assembly.GetExecutingAssembly().CodeBase;
             path = path.Substring(8, path.Length - 8);
-            string[] path1 = path.Split('/');
-            string path2 = "";
-            for (int i = 0; i < path1.Length - 1; i++)
+            string[] parts = path.Split('/');
+            string folder = "";
+            for (int i = 0; i < parts.Length - 1; i++)
             {
-                path2 = path2 + path1[i] + @"\";
+                folder = folder + parts[i] + @"\";
             }
-            return path2;
+            return folder;
         }
 
         //------------------------------------------------------------------------
@@ -89,16 +89,9 @@ namespace dalveLix.CommonLibs
         {
             try
             {
-                object res;
-
                 Assembly myAssembly = Assembly.Load(NameSpaceStr);
                 Type t = myAssembly.GetType(ClassStr);    //获取type
-                object myObject;
-                myObject = Activator.CreateInstance(t);
-
-                res = myObject;
-
-                return res;
+                return Activator.CreateInstance(t);
             }
             catch (Exception ex)
             {
@@ -114,7 +107,6 @@ namespace dalveLix.CommonLibs
         // 备注 : 无
         public static object GetValue(string Expression)
         {
-            object res = null;
             CSharpCodeProvider provider = new CSharpCodeProvider();
             ICodeCompiler compiler = provider.CreateCompiler();      //创建编译器
             CompilerParameters cp = new CompilerParameters();
@@ -132,8 +124,7 @@ namespace dalveLix.CommonLibs
             object o = a.CreateInstance("CommonLibs.Eval");
             Type t = o.GetType();
             MethodInfo mi = t.GetMethod("GetValue");
-            res = mi.Invoke(o, null);
-            return res;
+            return mi.Invoke(o, null);
         }
 
         //------------------------------------------------------------------------
@@ -166,8 +157,7 @@ namespace dalveLix.CommonLibs
             sb.Append("    }");
             sb.Append(Environment.NewLine);
             sb.Append("}");
-            string res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
 
         //------------------------------------------------------------------------
