@@ -19,7 +19,7 @@ namespace dalveLix.CommonLibs
         /// 暂时保存连接的字符串值
         /// </summary>
         private string connectstring = @"Data Source=127.0.0.1;Initial Catalog=AdventureWorksDW;Integrated Security=True";
-        #region Common.GetServers 函数使用到的变量
+        #region SqlServerHelper.GetServers 函数使用到的变量
         /// <summary>
         /// init handle 
         /// </summary>
@@ -53,7 +53,7 @@ namespace dalveLix.CommonLibs
         /// </summary>
         private const string SQL_DRIVER_STR = @"DRIVER=SQL SERVER";
         #endregion
-        #region Common.GetServers 函数用到的非托管代码
+        #region SqlServerHelper.GetServers 函数用到的非托管代码
         /// <summary> 
         /// Allocate environment (henv) or connection (hdbc) handle 
         /// </summary> 
@@ -303,7 +303,7 @@ namespace dalveLix.CommonLibs
                 throw;
             }
         }
-        #region SqlServerHelper 实例获得本地连接主机 string[] Common.GetServers()
+        #region SqlServerHelper 实例获得本地连接主机 string[] GetServers()
         /// <summary>
         /// 返回本地主机名称数组
         /// </summary>
@@ -330,7 +330,7 @@ namespace dalveLix.CommonLibs
                             {
                                 if (DEFAULT_RESULT_SIZE < cLen)
                                 {
-                                    outStr.Capacity = (int)cLen;
+                                    outStr.Capacity = cLen;
                                     if (!(SQL_NEED_DATA == SQLBrowseConnect(hConn, inStr, sLen, outStr, cLen, out cLen)))
                                     {
                                         throw new ApplicationException("Unabled to aquire SQL Servers from ODBC driver.");
