@@ -66,7 +66,7 @@ namespace dalveLix.CommonLibs
             {
                 MessageID = string.Empty;
                 MsgString = string.Empty;
-                TimeSpan ts = new TimeSpan(TimeOut * 10000);
+                TimeSpan ts = new TimeSpan(TimeOut * TimeSpan.TicksPerMillisecond);
                 Message msg = null;
                 try
                 {
