@@ -457,8 +457,7 @@ namespace dalveLix.CommonLibs
                 // Each call saves the whole document to disk, so adding many nodes in a loop
                 // writes the file once per node.
                 xmldoc.Save(this.xmlPath);
-                XmlNode currNode = xmlelem;
-                return currNode;
+                return xmlelem;
             }
             catch (Exception ex)
             {
